@@ -240,7 +240,7 @@ namespace SolvaVo.App.FreeSMS
 			// The count runs up to the next space after the label.
 			SearchEnd = TopPage.IndexOf(" ", SearchStart);
 
-			Statistics.ServerType = AccountStatisticsType.WhoIs;
+			Statistics.ServerType = AccountStatisticsType.DailyFixedWithKnownUsage;
 			// The free allowance is taken to be 5, and Used is derived from the remaining count: a
 			// page showing 3 left gives Used = 2.
 			Statistics.Max = 5;

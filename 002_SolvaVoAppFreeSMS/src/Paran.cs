@@ -241,7 +241,7 @@ namespace SolvaVo.App.FreeSMS
             // Used is always reported as 0.
             Real.Used = 0;
             Real.UserName = UserName;
-            Real.ServerType = AccountStatisticsType.Unpayment;
+            Real.ServerType = AccountStatisticsType.MonthlyVariableWithUnknownUsage;
             return Real;
         }
 

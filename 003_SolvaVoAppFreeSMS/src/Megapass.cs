@@ -147,10 +147,10 @@ namespace SolvaVo.App.FreeSMS
             string result = TheWebAgent.SendRequestAndReadAllHtml();
             HtmlFormParser parser = new HtmlFormParser();
             parser.TolerateStupidity = true;
-            parser.Parse(result);
+            parser.Parse(ref result);
             TheWebAgent.GoToNext("https://login.megapass.net/auth/loginauth.php");
             StringPost post2 = new StringPost();
-            post2.AddItemRange(parser[0].Inputs);
+            post2.AddItemRange(parser[0].InputElements);
             TheWebAgent.ThePostHandler = post2;
             result = TheWebAgent.SendRequestAndReadAllHtml();
             if (result.Contains("%26wbResult%3DN%26"))
@@ -159,8 +159,8 @@ namespace SolvaVo.App.FreeSMS
             }
             TheWebAgent.GoToNext("http://withkt.ktmobile.co.kr/auth/saidlogin.php");
             StringPost post3 = new StringPost();
-            parser.Parse(result);
-            post3.AddItemRange(parser[0].Inputs);
+            parser.Parse(ref result);
+            post3.AddItemRange(parser[0].InputElements);
             TheWebAgent.ThePostHandler = post3;
             TheWebAgent.SendRequestAndClose();
             TheWebAgent.GoToNext("http://megazone.megapass.net/common/login_auth.html?wbSurl=http://megazone.megapass.net/top/index.html&method=mzLogin&wbResult=Y&wbCoop=megazone&okurl=::");
@@ -230,7 +230,7 @@ namespace SolvaVo.App.FreeSMS
             }            
 
             AccountStatistics ret = new AccountStatistics();
-            ret.ServerType = AccountStatisticsType.Bytes;
+            ret.ServerType = AccountStatisticsType.MonthlyFixedWithKnownUsage;
             ret.UserName = userName;
 
             if (usedBytesStr.Length == 0)

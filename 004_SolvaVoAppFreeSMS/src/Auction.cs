@@ -123,7 +123,7 @@ namespace SolvaVo.App.FreeSMS
 
                 string Group = RawXls.Substring(StartIndex, LastIndex - StartIndex).Replace(@"&nbsp;", " ");
 
-                Contact TheContact = new Contact(Name, MobileTel, HomeTel, Group);
+                Contact TheContact = new Contact(Group, Name, MobileTel, HomeTel);
 
                 RetContactList.Add(TheContact);
             }//while (true)
@@ -310,7 +310,7 @@ namespace SolvaVo.App.FreeSMS
             }
 
             AccountStatistics ret = new AccountStatistics();
-            ret.ServerType = AccountStatisticsType.Auction;
+            ret.ServerType = AccountStatisticsType.PointBasedWithKnownMonthlyUsage;
             ret.UserName = this.UserName;
             ret.Used = SentNum;
             // Each 25 points buys one more message, so capacity is what the points can still pay

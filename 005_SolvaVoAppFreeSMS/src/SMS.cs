@@ -299,7 +299,7 @@ namespace SolvaVo.App.FreeSMS
 			}
 			if (ms.Length != 0)
 				_Pages.Add(ms.ToArray());
-			else
+			else if (originalPageNumber > 0)
 				--originalPageNumber;
 
 			FragmentInfo info = new FragmentInfo();

@@ -105,9 +105,8 @@ def ezin(req):
     if tpf == "message/sms/send":
         return "<html><b class=blue12>[%s]</b>님 반갑습니다. 오늘 남은 무료 문자 : %d 건</html>" % (account["name"], left)
     if tpf == "manage/index" and req.method == "POST":
-        column = {"hp": 2, "name": 1}[req.form["field"]]
         rows = ["<tr><td><input type=checkbox name=list[] value='%d'></td><td>%s</td><td>%s</td></tr>"
-                % (i + 1, c[1], c[2]) for i, c in enumerate(contacts) if c[column] == req.form.get("keyword")]
+                % (i + 1, c[1], c[2]) for i, c in enumerate(contacts) if c[2] == req.form.get("keyword")]
         return "<html><table>%s</table></html>" % ("".join(rows) or "<tr><td>검색 결과가 없습니다.</td></tr>")
     if tpf == "manage/name_register_process" and req.method == "POST":
         phone = "-".join(req.form.get(k, "") for k in ("hp1", "hp2", "hp3"))

@@ -36,9 +36,10 @@ class Request:
     def __init__(self, method, host, target, headers, body):
         parts = urlsplit(target)
         self.method, self.host, self.path = method, host, parts.path or "/"
+        self.secure = not parts.scheme  # through a proxy, plain http names the whole URL; TLS only the path
         self.query = dict(parse_qsl(parts.query, keep_blank_values=True))
         self.cookies = {k: m.value for k, m in SimpleCookie(headers.get("Cookie", "")).items()}
-        self.form = {}
+        self.form, self.pairs = {}, []
         content_type = headers.get("Content-Type", "")
         if content_type.startswith("multipart/form-data"):
             boundary = content_type.split("boundary=")[1].encode()
@@ -47,8 +48,9 @@ class Request:
                 name = head.decode("euc-kr").split('name="')[1].split('"')[0]
                 self.form.setdefault(name, value[:-2].decode("euc-kr"))
         else:
-            for name, value in parse_qsl(body.decode("ascii"), keep_blank_values=True, encoding="euc-kr"):
-                self.form.setdefault(name, value)  # the first of repeated names, as Megapass's phonenos
+            self.pairs = parse_qsl(body.decode("ascii"), keep_blank_values=True, encoding="euc-kr")
+            for name, value in self.pairs:
+                self.form.setdefault(name, value)  # the first of repeated names; all of them are in pairs
 
 
 def find(portal, user_id):
@@ -173,7 +175,9 @@ def paran(req):
 
 
 def megapass(req):
-    if req.host == "megazone.megapass.net" and req.path == "/common/login_form.html" and req.method == "POST":
+    # The login form takes the credentials over TLS alone.
+    if req.host == "megazone.megapass.net" and req.path == "/common/login_form.html" and req.method == "POST" \
+            and req.secure:
         return ("<html><body onload=document.f.submit()>\n"
                 "<form name=f method=post action=https://login.megapass.net/auth/loginauth.php>\n"
                 "<input type=hidden name=ktloginid value=%s>\n<input type=hidden name=password value='%s'>\n"
@@ -205,7 +209,8 @@ def megapass(req):
     if req.path == "/MegaSms/mobile/sms/sms_main.html" and req.method == "POST":
         if used >= most + account["bonus"]:
             return "<script>alert('무료 건수가 부족합니다.');history.back();</script>"
-        record(account, req.form.get("myphone", ""), req.form.get("phonenos", ""), req.form.get("message", ""))
+        for number in [value for name, value in req.pairs if name == "phonenos" and value]:
+            record(account, req.form.get("myphone", ""), number, req.form.get("message", ""))
         return "<script>alert('발송되었습니다.');</script>"
     if req.path == "/MegaSms/mobile/sms/send_list.html":
         rows = ['<tr><td class="td2">%d</td><td class="td3">%s</td><td><img src=ok.gif title="%s"></td>'

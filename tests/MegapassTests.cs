@@ -1,3 +1,5 @@
+using System;
+using System.Net;
 using Xunit;
 
 namespace SolvaVo.App.FreeSMS.Tests
@@ -28,6 +30,25 @@ namespace SolvaVo.App.FreeSMS.Tests
 			Assert.Contains(": 시각:", History);
 			Assert.Contains("결과:성공, 내용:메가패스 시험 문자, 보낸 번호:01099998888, 받는 번호:01077778888", History);
 			Assert.Equal(Before[0] + 1, Start.UsedAndMax("megapass", "status", "muser", "mpass")[0]);
+		}
+
+		[Fact]
+		public void AMessageGoesToEveryRecipient()
+		{
+			Megapass Provider = new Megapass();
+			Provider.TheProxy = new WebProxy(Environment.GetEnvironmentVariable("FREESMS_PROXY"));
+			SMS Message = new SMS();
+			Message.BytePerPage = Provider.BytesPerPage;
+			Message.MyNumber = "01099998888";
+			Message.Recipients = new string[] { "01011112222", "01033334444" };
+			string Text = "두 사람에게";
+			Message.SetText(ref Text);
+			Provider.Login("muser", "mpass");
+			Provider.Send(Message);
+
+			string History = Start.Run("megapass", "history", "muser", "mpass").Out;
+			Assert.Contains("받는 번호:01011112222", History);
+			Assert.Contains("받는 번호:01033334444", History);
 		}
 
 		[Fact]

@@ -144,9 +144,9 @@ namespace SolvaVo.App.FreeSMS
                 t2 = html.IndexOf("<", t1);
                 string stastus = html.Substring(t1, t2 - t1);
 
-                // The date is parsed with the current thread culture. Each record has exactly one
+                // The date is parsed with the Korean culture. Each record has exactly one
                 // recipient.
-                results.Add(new SentHistory { Message = msg, Recipients = new string[] { recip }, Sender = sender, Sent = DateTime.Parse(date), Status = stastus });
+                results.Add(new SentHistory { Message = msg, Recipients = new string[] { recip }, Sender = sender, Sent = DateTime.Parse(date, ko), Status = stastus });
             }
 
             return results.ToArray();
@@ -308,10 +308,10 @@ namespace SolvaVo.App.FreeSMS
 
                 // The next pass resends only the refused pages. An empty list ends the loop below.
                 Pages = Refused.ToArray();
-                // This counts passes, not refusals. It is checked before the empty-list break, so
-                // an eleventh pass ends in an exception.
+                // This counts passes, not refusals. After ten passes, a pass that still leaves
+                // refused pages ends in an exception.
                 SecurityExceptionCount += 1;
-                if (SecurityExceptionCount > 10)
+                if (SecurityExceptionCount > 10 && Refused.Count > 0)
                 {
                     throw new ApplicationException("서버의 거부로 페이지를 다 보낼 수 없었습니다.");
                 }

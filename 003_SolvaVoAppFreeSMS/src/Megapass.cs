@@ -138,7 +138,7 @@ namespace SolvaVo.App.FreeSMS
 
         public void Login(string id, string password)
         {
-            TheWebAgent.GoToNext("http://megazone.megapass.net/common/login_form.html");
+            TheWebAgent.GoToNext("https://megazone.megapass.net/common/login_form.html");
             StringPost post = new StringPost(TheKoreanEncoding);
             post.AddItem("wbSurl", "http://megazone.megapass.net/top/index.html");
             post.AddItem("ktloginid", id);
@@ -254,8 +254,11 @@ namespace SolvaVo.App.FreeSMS
                 StringPost post = new StringPost(TheKoreanEncoding);
                 post.AddItem("reserveDate");
                 post.AddItem("message", page);
-                post.AddItem("names");
-                post.AddItem("phonenos", package.Recipients[0]);
+                foreach (string recipient in package.Recipients)
+                {
+                    post.AddItem("names");
+                    post.AddItem("phonenos", recipient);
+                }
                 post.AddRawItems("&names=&phonenos=&names=&phonenos=&names=&phonenos=&names=&phonenos=&names=&phonenos=&names=&phonenos=&names=&phonenos=&names=&phonenos=&names=&phonenos=&names=&phonenos=&names=&phonenos=&names=&phonenos=&names=&phonenos=&names=&phonenos=&names=&phonenos=&names=&phonenos=&names=&phonenos=&names=&phonenos=&names=&phonenos=");
 
                 post.AddItem("myphone", package.MyNumber);

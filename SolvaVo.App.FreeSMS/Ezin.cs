@@ -91,7 +91,7 @@ namespace SolvaVo.App.FreeSMS
 			string Html = TheWebAgent.SendRequestAndReadAllHtml();
 
 			int SearchStartIndex = 0;
-			int SearchLength = 0;
+			int SearchEndIndex = 0;
 
 			List<SentHistory> Histories = new List<SentHistory>();
 			// Each pass reads the fields of one history row in page order, each search starting
@@ -99,36 +99,36 @@ namespace SolvaVo.App.FreeSMS
 			while (true)
 			{
 				// Time Sent
-				SearchStartIndex = Html.IndexOf("<td colspan=2 align=center>", SearchLength);
+				SearchStartIndex = Html.IndexOf("<td colspan=2 align=center>", SearchEndIndex);
 				if (SearchStartIndex == -1)
 					break;
 				SearchStartIndex = SearchStartIndex + "<td colspan=2 align=center>".Length;
-				SearchLength = Html.IndexOf("<", SearchStartIndex);
-				string TimeSentString = Html.Substring(SearchStartIndex, SearchLength - SearchStartIndex);
+				SearchEndIndex = Html.IndexOf("<", SearchStartIndex);
+				string TimeSentString = Html.Substring(SearchStartIndex, SearchEndIndex - SearchStartIndex);
 				
 				// Sender
-				SearchStartIndex = Html.IndexOf("<b class=blue12>", SearchLength);
+				SearchStartIndex = Html.IndexOf("<b class=blue12>", SearchEndIndex);
 				SearchStartIndex = SearchStartIndex + "<b class=blue12>".Length;
-				SearchLength = Html.IndexOf("<", SearchStartIndex);
-				string Sender = Html.Substring(SearchStartIndex, SearchLength - SearchStartIndex);
+				SearchEndIndex = Html.IndexOf("<", SearchStartIndex);
+				string Sender = Html.Substring(SearchStartIndex, SearchEndIndex - SearchStartIndex);
 
 				// Recipients
-				SearchStartIndex = Html.IndexOf("<b class=blue12>", SearchLength);
+				SearchStartIndex = Html.IndexOf("<b class=blue12>", SearchEndIndex);
 				SearchStartIndex = SearchStartIndex + "<b class=blue12>".Length;
-				SearchLength = Html.IndexOf("<", SearchStartIndex);
-				string Recipients = Html.Substring(SearchStartIndex, SearchLength - SearchStartIndex);
+				SearchEndIndex = Html.IndexOf("<", SearchStartIndex);
+				string Recipients = Html.Substring(SearchStartIndex, SearchEndIndex - SearchStartIndex);
 
 				// Message
-				SearchStartIndex = Html.IndexOf("style='padding:0 0 0 10;'>", SearchLength);
+				SearchStartIndex = Html.IndexOf("style='padding:0 0 0 10;'>", SearchEndIndex);
 				SearchStartIndex = SearchStartIndex + "style='padding:0 0 0 10;'>".Length;
-				SearchLength = Html.IndexOf("<", SearchStartIndex);
-				string Message = System.Web.HttpUtility.HtmlDecode(Html.Substring(SearchStartIndex, SearchLength - SearchStartIndex));
+				SearchEndIndex = Html.IndexOf("<", SearchStartIndex);
+				string Message = System.Web.HttpUtility.HtmlDecode(Html.Substring(SearchStartIndex, SearchEndIndex - SearchStartIndex));
 
 				// Result
-				SearchStartIndex = Html.IndexOf("align=center>", SearchLength);
+				SearchStartIndex = Html.IndexOf("align=center>", SearchEndIndex);
 				SearchStartIndex = SearchStartIndex + "align=center>".Length;
-				SearchLength = Html.IndexOf("<", SearchStartIndex);
-				string Result = Html.Substring(SearchStartIndex, SearchLength - SearchStartIndex);
+				SearchEndIndex = Html.IndexOf("<", SearchStartIndex);
+				string Result = Html.Substring(SearchStartIndex, SearchEndIndex - SearchStartIndex);
 
 				// Parse
 				SentHistory History = new SentHistory();
@@ -363,8 +363,7 @@ namespace SolvaVo.App.FreeSMS
 				Post.AddItem("send_type", "D");
 				TheWebAgent.ThePostHandler = Post;
 
-				string Html;
-				Html = TheWebAgent.SendRequestAndReadAllHtml();
+				string Html = TheWebAgent.SendRequestAndReadAllHtml();
 
 				int ResultStart = 0;
 				int ResultEnd = 0;

@@ -75,20 +75,20 @@ namespace SolvaVo.App.FreeSMS
 
             List<Contact> result = new List<Contact>();
 
-            int t1 = 0;
-            int t2 = 0;
+            int lineStart = 0;
+            int lineEnd = 0;
             // The first line of the CSV is skipped. If there is no newline, IndexOf gives -1 and
-            // t1 becomes 0.
-            t1 = html.IndexOf("\n") + "\n".Length;
+            // lineStart becomes 0.
+            lineStart = html.IndexOf("\n") + "\n".Length;
 
             while (true)
             {
-                t2 = html.IndexOf("\n", t1);
+                lineEnd = html.IndexOf("\n", lineStart);
                 // A final line with no trailing newline is never read.
-                if (t2 < 0) { break; }
+                if (lineEnd < 0) { break; }
                 #region 파싱
 
-                string line = html.Substring(t1, t2 - t1);
+                string line = html.Substring(lineStart, lineEnd - lineStart);
                 // The line is split on every comma, so a quoted field that contains a comma shifts
                 // the later fields.
                 string[] fields = line.Split(',');
@@ -103,7 +103,7 @@ namespace SolvaVo.App.FreeSMS
 
                 #endregion
 
-                t1 = t2 + "\n".Length;
+                lineStart = lineEnd + "\n".Length;
             }
 
             return result.ToArray();
@@ -115,38 +115,38 @@ namespace SolvaVo.App.FreeSMS
             string html = TheWebAgent.SendRequestAndReadAllHtml();
 
             List<SentHistory> results = new List<SentHistory>();
-            int t1 = 0;
-            int t2 = 0;
+            int start = 0;
+            int end = 0;
 
             while (true)
             {
-                // t2 carries the scan position, so each search starts after the previous record.
+                // end carries the scan position, so each search starts after the previous record.
                 // When no message marker is left, parsing ends.
-                t1 = html.IndexOf("onclick=\"doSendMsg2(this)\">", t2);
-                if (t1 == -1) { break; }
-                t1 += "onclick=\"doSendMsg2(this)\">".Length;
-                t2 = html.IndexOf("<", t1);
-                string msg = html.Substring(t1, t2 - t1);
+                start = html.IndexOf("onclick=\"doSendMsg2(this)\">", end);
+                if (start == -1) { break; }
+                start += "onclick=\"doSendMsg2(this)\">".Length;
+                end = html.IndexOf("<", start);
+                string msg = html.Substring(start, end - start);
 
-                t1 = html.IndexOf("<!--td class=\"b4\">", t2) + "<!--td class=\"b4\">".Length;
-                t2 = html.IndexOf("<", t1);
-                string sender = html.Substring(t1, t2 - t1);
+                start = html.IndexOf("<!--td class=\"b4\">", end) + "<!--td class=\"b4\">".Length;
+                end = html.IndexOf("<", start);
+                string sender = html.Substring(start, end - start);
 
-                t1 = html.IndexOf("<td class=\"b5\">", t2) + "<td class=\"b5\">".Length;
-                t2 = html.IndexOf("<", t1);
-                string recip = html.Substring(t1, t2 - t1);
+                start = html.IndexOf("<td class=\"b5\">", end) + "<td class=\"b5\">".Length;
+                end = html.IndexOf("<", start);
+                string recipient = html.Substring(start, end - start);
 
-                t1 = html.IndexOf("<td class=\"b6\">", t2) + "<td class=\"b6\">".Length;
-                t2 = html.IndexOf("<", t1);
-                string date = html.Substring(t1, t2 - t1).Trim();
+                start = html.IndexOf("<td class=\"b6\">", end) + "<td class=\"b6\">".Length;
+                end = html.IndexOf("<", start);
+                string date = html.Substring(start, end - start).Trim();
 
-                t1 = html.IndexOf("\" >", t2) + "\" >".Length;
-                t2 = html.IndexOf("<", t1);
-                string stastus = html.Substring(t1, t2 - t1);
+                start = html.IndexOf("\" >", end) + "\" >".Length;
+                end = html.IndexOf("<", start);
+                string status = html.Substring(start, end - start);
 
                 // The date is parsed with the Korean culture. Each record has exactly one
                 // recipient.
-                results.Add(new SentHistory { Message = msg, Recipients = new string[] { recip }, Sender = sender, Sent = DateTime.Parse(date, ko), Status = stastus });
+                results.Add(new SentHistory { Message = msg, Recipients = new string[] { recipient }, Sender = sender, Sent = DateTime.Parse(date, ko), Status = status });
             }
 
             return results.ToArray();
@@ -163,15 +163,15 @@ namespace SolvaVo.App.FreeSMS
             string fDomain = id.Substring(t + 1);
 
             TheWebAgent.GoToNext("https://main.paran.com/mainAction.do?method=paranMainLogin");
-            StringPost HowToLogin = new StringPost(TheKoreanEncoding);
+            StringPost LoginPost = new StringPost(TheKoreanEncoding);
             // These raw items are appended as already-encoded text. Only the user, domain and
             // password go through the EUC-KR item encoding.
-            HowToLogin.AddRawItems(@"wbFurl=http%3A%2F%2Fmailsms.paran.com&wbSurl=http%3A%2F%2Fmailsms.paran.com");
-                HowToLogin.AddItem("wbUserid", fId);
-                HowToLogin.AddItem("wbDomain", fDomain);
-                HowToLogin.AddItem("wbPasswd", password);
-                HowToLogin.AddRawItems("&wbSaveID=1&wbSecure=1&x=0&y=0");
-            TheWebAgent.ThePostHandler = HowToLogin;
+            LoginPost.AddRawItems(@"wbFurl=http%3A%2F%2Fmailsms.paran.com&wbSurl=http%3A%2F%2Fmailsms.paran.com");
+                LoginPost.AddItem("wbUserid", fId);
+                LoginPost.AddItem("wbDomain", fDomain);
+                LoginPost.AddItem("wbPasswd", password);
+                LoginPost.AddRawItems("&wbSaveID=1&wbSecure=1&x=0&y=0");
+            TheWebAgent.ThePostHandler = LoginPost;
             string html = TheWebAgent.SendRequestAndReadAllHtml();
             // The login result is read from a second request. The POST response itself is not
             // inspected.
@@ -224,30 +224,30 @@ namespace SolvaVo.App.FreeSMS
                 throw new UnexpectedServerResponseException(@"http://bill.paran.com/userSmsInfo.jspa");
             }
 
-            start += "\'smsinfo\',\'".Length;
+            start += @"'smsinfo','".Length;
             end = html.IndexOf("'", start);
 
-            var Real = new AccountStatistics();
+            var statistics = new AccountStatistics();
             try
             {
                 // Only the maximum is read from the page. Any parse failure is rethrown with the
                 // URL.
-                Real.Max = int.Parse(html.Substring(start, end - start));
+                statistics.Max = int.Parse(html.Substring(start, end - start));
             }
             catch (Exception e)
             {
                 throw new UnexpectedServerResponseException(e.Message, @"http://bill.paran.com/userSmsInfo.jspa");
             }
             // Used is always reported as 0.
-            Real.Used = 0;
-            Real.UserName = UserName;
-            Real.ServerType = AccountStatisticsType.MonthlyVariableWithUnknownUsage;
-            return Real;
+            statistics.Used = 0;
+            statistics.UserName = UserName;
+            statistics.ServerType = AccountStatisticsType.MonthlyVariableWithUnknownUsage;
+            return statistics;
         }
 
         public void Send(SMS package)
         {
-            int SecurityExceptionCount = 0;
+            int PassCount = 0;
             // 본문이 여러 개로 잘려 있다면.
             // 보내는 동안에는, 최초에 잘라 둔 본문을 사용합니다.
             //
@@ -308,10 +308,9 @@ namespace SolvaVo.App.FreeSMS
 
                 // The next pass resends only the refused pages. An empty list ends the loop below.
                 Pages = Refused.ToArray();
-                // This counts passes, not refusals. After ten passes, a pass that still leaves
-                // refused pages ends in an exception.
-                SecurityExceptionCount += 1;
-                if (SecurityExceptionCount > 10 && Refused.Count > 0)
+                // After ten passes, a pass that still leaves refused pages ends in an exception.
+                PassCount += 1;
+                if (PassCount > 10 && Refused.Count > 0)
                 {
                     throw new ApplicationException("서버의 거부로 페이지를 다 보낼 수 없었습니다.");
                 }

@@ -27,7 +27,7 @@ namespace SolvaVo.App.FreeSMS
         {
         }
 
-        public System.Net.WebProxy TheProxy
+        public WebProxy TheProxy
         {
             get
             {
@@ -66,24 +66,24 @@ namespace SolvaVo.App.FreeSMS
             post.AddRawItems("param=LIST&type=csv");
             TheWebAgent.ThePostHandler = post;
             string result = TheWebAgent.SendRequestAndReadAllHtml();
-            int curr = 0;
-            int n = 0;
-            curr = result.IndexOf("\r\n") + "\r\n".Length;
-            List<Contact> vList = new List<Contact>();
+            int lineStart = 0;
+            int lineEnd = 0;
+            lineStart = result.IndexOf("\r\n") + "\r\n".Length;
+            List<Contact> contacts = new List<Contact>();
             while (true)
             {
-                n = result.IndexOf("\r\n", curr);
-                if (n < 0)
+                lineEnd = result.IndexOf("\r\n", lineStart);
+                if (lineEnd < 0)
                 {
                     break;
                 }
-                string comp = result.Substring(curr, n - curr);
-                string[] comps = comp.Split('|');
-                Contact contact = new Contact(comps[0], comps[1], comps[2], comps[3]);
-                vList.Add(contact);
-                curr = n + "\r\n".Length;
+                string line = result.Substring(lineStart, lineEnd - lineStart);
+                string[] fields = line.Split('|');
+                Contact contact = new Contact(fields[0], fields[1], fields[2], fields[3]);
+                contacts.Add(contact);
+                lineStart = lineEnd + "\r\n".Length;
             }
-            return vList.ToArray();
+            return contacts.ToArray();
         }
 
         public SentHistory[] GetHistories()
@@ -92,7 +92,7 @@ namespace SolvaVo.App.FreeSMS
             string result = TheWebAgent.SendRequestAndReadAllHtml();
             int start = 0;
             int index = 0;
-            List<SentHistory> vList = new List<SentHistory>();
+            List<SentHistory> histories = new List<SentHistory>();
             while (true)
             {
                 start = result.IndexOf("\"td2\">", index);
@@ -131,9 +131,9 @@ namespace SolvaVo.App.FreeSMS
                 history.Sender = sender;
                 history.Sent = DateTime.Parse(time);
                 history.Status = status;
-                vList.Add(history);
+                histories.Add(history);
             }
-            return vList.ToArray();
+            return histories.ToArray();
         }
 
         public void Login(string id, string password)
@@ -210,18 +210,18 @@ namespace SolvaVo.App.FreeSMS
             string maxBytesStr = result.Substring(start, end - start);
             
             // '+' 가 있는 경우...
-            int plus_index = maxBytesStr.IndexOf("(+");
+            int plusIndex = maxBytesStr.IndexOf("(+");
 
             int max;
             int plus;
 
-            if (plus_index > -1)
+            if (plusIndex > -1)
             {
-                end = maxBytesStr.IndexOf(")", plus_index + "(+".Length);
+                end = maxBytesStr.IndexOf(")", plusIndex + "(+".Length);
                 plus = int.Parse(maxBytesStr.Substring(
-                    plus_index + "(+".Length,
-                    end - plus_index - "(+".Length));
-                maxBytesStr = maxBytesStr.Substring(0, plus_index);
+                    plusIndex + "(+".Length,
+                    end - plusIndex - "(+".Length));
+                maxBytesStr = maxBytesStr.Substring(0, plusIndex);
                 max = int.Parse(maxBytesStr) + plus;
             }
             else

@@ -239,14 +239,14 @@ namespace SolvaVo.App.FreeSMS
 
                 // The code runs up to the next '&'. A -1 code means a wrong ID and -2 a wrong
                 // password; any other code goes into the message as it is.
-                string Error_Code = RetHtml.Substring(Index1, Index2 - Index1);
+                string ErrorCode = RetHtml.Substring(Index1, Index2 - Index1);
 
-                if (Error_Code.Equals("-1"))
+                if (ErrorCode.Equals("-1"))
                     throw new LoginException("ID가 틀립니다.");
-                else if (Error_Code.Equals("-2"))
+                else if (ErrorCode.Equals("-2"))
                     throw new LoginException("비밀번호가 틀립니다.");
                 else
-                    throw new LoginException("로그인 오류 코드 : " + Error_Code);
+                    throw new LoginException("로그인 오류 코드 : " + ErrorCode);
             }//if (Index1 > -1)
 
             //정보 변경 페이지 주소로 이동한다.
@@ -325,7 +325,7 @@ namespace SolvaVo.App.FreeSMS
         {
             // Each page is posted as its own request and sent only to the first recipient. Any
             // other recipients are ignored.
-            foreach (string n in package.Pages)
+            foreach (string Page in package.Pages)
             {
                 // The page must be set before the post handler for each request. The handler is
                 // replaced on every pass, so the last page's post is the one left on the agent.
@@ -335,7 +335,7 @@ namespace SolvaVo.App.FreeSMS
                 SendPost.AddItem("send_name", "직접입력");
                 SendPost.AddItem("send_addr_id", package.Recipients[0]);
                 SendPost.AddItem("send_hand_telno", package.Recipients[0]);
-                SendPost.AddItem("content", n);
+                SendPost.AddItem("content", Page);
                 SendPost.AddItem("cbyte", 0);
                 SendPost.AddItem("mem_ct", 1);
                 SendPost.AddItem("snd_phn_id", package.MyNumber);
@@ -348,8 +348,8 @@ namespace SolvaVo.App.FreeSMS
                 // This text on the returned page is the only failure check. Pages before the
                 // failing one have already been sent and are not undone.
                 if (RetHtml.Contains(@"에러가 발생 했습니다"))
-                    throw new System.Exception("전송 오류가 발생했습니다. 프로그래머에게 문의하십시오.");
-            }//foreach (string n in package.Pages)
+                    throw new Exception("전송 오류가 발생했습니다. 프로그래머에게 문의하십시오.");
+            }//foreach (string Page in package.Pages)
         }//public void Send(SMS package)
     }//class Auction : ISMSProvider
 }//namespace SolvaVo.App.FreeSMS

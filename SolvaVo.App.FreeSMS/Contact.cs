@@ -1,7 +1,7 @@
 namespace SolvaVo.App.FreeSMS
 {
 	/// <summary>
-	/// Repsents an entry of contact.
+	/// Represents an entry of contact.
 	/// </summary>
 	public class Contact
 	{

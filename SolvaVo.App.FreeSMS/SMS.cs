@@ -133,16 +133,16 @@ namespace SolvaVo.App.FreeSMS
 				// This is a rough page count that treats every character as two bytes. For
 				// example, 100 characters at 80 bytes per page gives 3 pages, and that estimate
 				// sets the digit width of the total in "[n/N]".
-				int realSMSCount = (int)Math.Ceiling((double)text.Length * 2 / _BytesPerPage);
-				int sizeToEstimateTotalPageString = GetStringWidth(realSMSCount);
-				int estimatedPageStringLength = 2 * sizeToEstimateTotalPageString + 2 + 2;
+				int estimatedPageCount = (int)Math.Ceiling((double)text.Length * 2 / _BytesPerPage);
+				int estimatedTotalPageStringWidth = GetStringWidth(estimatedPageCount);
+				int estimatedPageStringLength = 2 * estimatedTotalPageStringWidth + 2 + 2;
 			
 				// If the page label would fill the page, the text is split without numbers. The
 				// flag stays set, though, so Pages and RawPages still add labels.
 				if (estimatedPageStringLength + 2 >= _BytesPerPage)
 					info = SetTextWhenNoIndices(ref text);
 				else
-					info = SetTextWhenIndices(sizeToEstimateTotalPageString, ref text);
+					info = SetTextWhenIndices(estimatedTotalPageStringWidth, ref text);
 			}
 			else
 				info = SetTextWhenNoIndices(ref text);
@@ -165,7 +165,7 @@ namespace SolvaVo.App.FreeSMS
 			_Pages = new List<byte[]>();
 			MemoryStream ms = new MemoryStream();
 
-			int originalPageNumber = 1;
+			int pageNumber = 1;
 			int stringWidth = estimatedTotalPageStringWidth;
 			// Room is reserved for the "[", "/" and "]" characters plus the digits of the page
 			// number. The first pass uses the estimated width.
@@ -193,8 +193,8 @@ namespace SolvaVo.App.FreeSMS
 					if (ms.Position == (_BytesPerPage - estimatedPageStringLength - 1))
 					{
 						_Pages.Add(ms.ToArray());
-						++originalPageNumber;
-						stringWidth = GetStringWidth(originalPageNumber);
+						++pageNumber;
+						stringWidth = GetStringWidth(pageNumber);
 
 						// From the second page on, the room reserved is the brackets, the digits
 						// of this page number and the estimated digits of the total.
@@ -212,8 +212,8 @@ namespace SolvaVo.App.FreeSMS
 				if (ms.Position == _BytesPerPage - estimatedPageStringLength)
 				{
 					_Pages.Add(ms.ToArray());
-					++originalPageNumber;
-					stringWidth = GetStringWidth(originalPageNumber);
+					++pageNumber;
+					stringWidth = GetStringWidth(pageNumber);
 
 					estimatedPageStringLength = 3 + stringWidth + estimatedTotalPageStringWidth;
 					ms = new MemoryStream();
@@ -222,23 +222,23 @@ namespace SolvaVo.App.FreeSMS
 			if (ms.Length != 0)
 				_Pages.Add(ms.ToArray());
 			else
-				--originalPageNumber;
+				--pageNumber;
 
 			FragmentInfo info = new FragmentInfo();
 			if (_Pages.Count == 0)
 				info.LastPageBytes = 0;
 			else
-				info.LastPageBytes = _Pages[_Pages.Count - 1].Length + 3 + GetStringWidth(originalPageNumber) * 2;
-			info.NumberOfPages = originalPageNumber;
+				info.LastPageBytes = _Pages[_Pages.Count - 1].Length + 3 + GetStringWidth(pageNumber) * 2;
+			info.NumberOfPages = pageNumber;
 			
 			if (_ReverseOrder)
 				_Pages.Reverse();
 
 			// When the real page count has more or fewer digits than estimated, the split is
 			// redone with the corrected width until the two agree.
-			if (GetStringWidth(originalPageNumber) > (estimatedTotalPageStringWidth))
+			if (GetStringWidth(pageNumber) > estimatedTotalPageStringWidth)
 				return SetTextWhenIndices(estimatedTotalPageStringWidth + 1, ref text);
-			else if (GetStringWidth(originalPageNumber) < (estimatedTotalPageStringWidth))
+			else if (GetStringWidth(pageNumber) < estimatedTotalPageStringWidth)
 				return SetTextWhenIndices(estimatedTotalPageStringWidth -  1, ref text);
 
 			return info;
@@ -256,7 +256,7 @@ namespace SolvaVo.App.FreeSMS
 			MemoryStream ms = new MemoryStream();
 
 			
-			int originalPageNumber = 0;
+			int pageNumber = 0;
 			for (int i=0; i<bSrc.Length; ++i)
 			{
 				if (bSrc[i] == 0x0D)
@@ -277,7 +277,7 @@ namespace SolvaVo.App.FreeSMS
 					if (ms.Position == _BytesPerPage - 1)
 					{
 						_Pages.Add(ms.ToArray());
-						++originalPageNumber;
+						++pageNumber;
 
 						ms = new MemoryStream();
 					}
@@ -292,15 +292,15 @@ namespace SolvaVo.App.FreeSMS
 				if (ms.Position == _BytesPerPage)
 				{
 					_Pages.Add(ms.ToArray());
-					++originalPageNumber;
+					++pageNumber;
 
 					ms = new MemoryStream();
 				}
 			}
 			if (ms.Length != 0)
 				_Pages.Add(ms.ToArray());
-			else if (originalPageNumber > 0)
-				--originalPageNumber;
+			else if (pageNumber > 0)
+				--pageNumber;
 
 			FragmentInfo info = new FragmentInfo();
 			if (_Pages.Count == 0)
@@ -310,9 +310,9 @@ namespace SolvaVo.App.FreeSMS
 			// The final partial page is counted here, because the counter only grows when a page
 			// fills.
 			if (info.LastPageBytes > 0)
-				info.NumberOfPages = originalPageNumber + 1;
+				info.NumberOfPages = pageNumber + 1;
 			else
-				info.NumberOfPages = originalPageNumber;
+				info.NumberOfPages = pageNumber;
 
 			if (_ReverseOrder)
 				_Pages.Reverse();
